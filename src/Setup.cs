@@ -18,15 +18,16 @@ static class Setup
     {
         Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
         // The uninstaller lives in the app folder, and a running exe cannot delete its own file.
-        // So it copies itself to a uniquely named temp file, starts that copy with /uninstall-now,
-        // and exits so the folder can be removed.
+        // So it copies itself to a uniquely named temp file, starts that copy with /uninstall-now and
+        // its process id, and exits; the copy waits for that process to end so the folder can be
+        // removed.
         if (args.Length>0 && args[0]=="/uninstall")
         {
             string helper=Path.Combine(Path.GetTempPath(),"ElrenexAutoTune-Uninstall-"+Guid.NewGuid().ToString("N")+".exe");
             File.Copy(Assembly.GetExecutingAssembly().Location,helper);
-            Process.Start(new ProcessStartInfo(helper,"/uninstall-now"){UseShellExecute=false}); return;
+            Process.Start(new ProcessStartInfo(helper,"/uninstall-now "+Process.GetCurrentProcess().Id){UseShellExecute=false}); return;
         }
-        if (args.Length>0 && args[0]=="/uninstall-now"){Uninstall();return;}
+        if (args.Length>0 && args[0]=="/uninstall-now"){if(args.Length>1)try{var parent=Process.GetProcessById(int.Parse(args[1]));while(!parent.HasExited)System.Threading.Thread.Sleep(100);}catch(ArgumentException){}Uninstall();return;}
         form=new Form{Text="Elrenex AutoTune Setup",ClientSize=new System.Drawing.Size(460,190),FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,StartPosition=FormStartPosition.CenterScreen,BackColor=System.Drawing.Color.FromArgb(24,22,30),ForeColor=System.Drawing.Color.White};
         var title=new Label{Text="ELRENEX  /  AUTOTUNE",Font=new System.Drawing.Font("Segoe UI",19,System.Drawing.FontStyle.Bold),ForeColor=System.Drawing.Color.FromArgb(212,112,255),AutoSize=true,Location=new System.Drawing.Point(24,20)};
         status=new Label{Text="Install the standalone pitch-correction app and VST3 plug-in.",Font=new System.Drawing.Font("Segoe UI",10),AutoSize=false,Size=new System.Drawing.Size(410,40),Location=new System.Drawing.Point(27,70)};

@@ -66,6 +66,22 @@ public class SetupTests : IDisposable
         Xdotool("key", "--window", box, "Return");
     }
 
+    [Fact]
+    public void UninstallHelperWaitsForTheUninstallerToExit()
+    {
+        string exe = Path.Combine(root, "Setup.exe");
+        File.Copy(SetupExe, exe);
+        Directory.CreateDirectory(App);
+        // Stands in for the /uninstall process, whose running file Windows keeps locked.
+        using var uninstaller = Process.Start("sleep", "60");
+        using var helper = Start(exe, "/uninstall-now", uninstaller.Id.ToString());
+        Thread.Sleep(3000);
+        Assert.True(Directory.Exists(App));
+        uninstaller.Kill();
+        Windows("^Elrenex AutoTune$", 1);
+        Assert.False(Directory.Exists(App));
+    }
+
     Process Start(string exe, params string[] args)
     {
         var info = new ProcessStartInfo("mono") { WorkingDirectory = Directory.CreateDirectory(Work).FullName };
