@@ -3,9 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
-using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Win32;
 
 static class Setup
